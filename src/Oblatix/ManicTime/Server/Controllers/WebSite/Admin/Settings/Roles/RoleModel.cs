@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Roles
+{
+    public class RoleModel
+    {
+        /// <summary>
+        /// Identifies the role, separately from its display name.
+        /// </summary>
+        public string RoleId { get; set; }
+        public string Name { get; set; }
+        public string[] Users { get; set; }
+        public bool? IsDefault { get; set; }
+    }
+}

@@ -1,0 +1,460 @@
+using Autofac.Core;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.Reports;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Timelines;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Constants;
+using Oblatix.ManicTime.Shared.HandleExceptions;
+using Oblatix.ManicTime.Shared.Leave;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Notifications;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices.AccountManagement;
+using System.Linq;
+using System.Net.Mime;
+using System.Reactive.Linq;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public partial class UserService : IUserService
+    {
+        private readonly IUserDatabase _userDatabase;
+        private readonly ServerRoleDatabase _serverRoleDatabase;
+        private readonly TeamDatabase _teamDatabase;
+        private readonly LeaveService _leaveService;
+        private readonly LeaveTypeDatabase _leaveTypeDatabase;
+        private readonly IWindowsUserFinder _windowsUserFinder;
+        private readonly ITimelineService _timelineService;
+        private readonly PasswordHasher _passwordHasher;
+        private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
+        private readonly GlobalAppSettings _globalAppSettings;
+        private readonly ILogger<UserService> _logger;
+        private readonly TokenGenerator _tokenGenerator;
+        private readonly IUserContextScopeFactory _userContextScopeFactory;
+        private readonly IMultitenancySettings _multitenancySettings;
+        private readonly NotificationService _notificationService;
+        private readonly TagCombinationListDatabase _tagCombinationListDatabase;
+        private readonly AnnualLeaveDatabase _annualLeaveDatabase;
+        private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
+        private readonly ILicenseReader _licenseReader;
+        private readonly AsyncLockWithKey _getOrCreateUserLock =
+            new(true);
+
+        public UserService(IUserDatabase userDatabase,
+           ServerRoleDatabase serverRoleDatabase,
+            TeamDatabase teamDatabase,
+           LeaveService leaveService,
+            LeaveTypeDatabase leaveTypeDatabase,
+            IWindowsUserFinder windowsUserFinder,
+            ITimelineService timelineService,
+           PasswordHasher passwordHasher,
+            ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
+            GlobalAppSettings globalAppSettings,
+            ILogger<UserService> logger,
+           TokenGenerator tokenGenerator,
+            IUserContextScopeFactory userContextScopeFactory,
+            IMultitenancySettings multitenancySettings,
+            NotificationService notificationService,
+            IServiceProvider serviceProvider,
+            TagCombinationListDatabase tagCombinationListDatabase,
+            AnnualLeaveDatabase annualLeaveDatabase,
+            AssignmentUpdaterFactory assignmentUpdaterFactory)
+        {
+            _userDatabase = userDatabase;
+            _serverRoleDatabase = serverRoleDatabase;
+            _teamDatabase = teamDatabase;
+            _leaveService = leaveService;
+            _leaveTypeDatabase = leaveTypeDatabase;
+            _windowsUserFinder = windowsUserFinder;
+            _timelineService = timelineService;
+            _passwordHasher = passwordHasher;
+            _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+            _globalAppSettings = globalAppSettings;
+            _logger = logger;
+            _tokenGenerator = tokenGenerator;
+            _userContextScopeFactory = userContextScopeFactory;
+            _multitenancySettings = multitenancySettings;
+            _notificationService = notificationService;
+            _tagCombinationListDatabase = tagCombinationListDatabase;
+            _annualLeaveDatabase = annualLeaveDatabase;
+            _assignmentUpdaterFactory = assignmentUpdaterFactory;
+            _licenseReader = serviceProvider.GetRequiredService<ILicenseReader>();
+        }
+
+        public bool CanEditUsers => true;
+
+        public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+        {
+            _logger.LogInformation($"Deleting user...");
+
+            await _leaveService.ReAssignLeaveRequestsToManagersAsync(userId, cancellationToken);
+            await _leaveService.DeleteLeaveRequestsSubmittedByUserAsync(userId, cancellationToken);
+            await _leaveService.DeleteAnnualLeaveByUserAsync(userId, cancellationToken);
+            await _leaveService.DeleteTeamManagerRemindersAsync(userId, cancellationToken);
+
+            await _timelineService.CheckUsersTimelinesAsync(async cancellationToken =>
+            {
+                var timeline = await GetCurrentUsersTimelineAsync(cancellationToken);
+                if (timeline is not null)
+                {
+                    await _timelineService.DeleteTimelineAndTimelineItemsAsync(timeline.Id, cancellationToken);
+                }
+            },
+            cancellationToken);
+
+            var user = await GetAsync(userId, cancellationToken);
+            await _userDatabase.DeleteAsync(userId, cancellationToken);
+            await RemoveAllDeletedUserReferencesAsync(cancellationToken);
+            ClearCachedUserTokens(user);
+
+            _logger.LogInformation($"Deleted user");
+        }
+
+        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+        {
+            try
+            {
+                _logger.LogInformation("Removing references to deleted users from tags...");
+                await UserContextProvider.WithNoUserContext(() =>
+                    _timelineService.TagDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken));
+
+                _logger.LogInformation("Removing references to deleted users from tag settings...");
+                await _timelineService.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+
+                _logger.LogInformation("Removing references to deleted users from tag combination lists...");
+                await _tagCombinationListDatabase.RemoveAllDeletedUsersReferencesAsync(cancellationToken);
+
+                _logger.LogInformation("Removing references to deleted users from report shares...");
+                await _userDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to remove references to deleted users");
+            }
+        }
+
+        [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+        public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
+        {
+            _logger.LogInformation("Starting sync of user names from Active Directory...");
+
+            try
+            {
+                foreach (var user in users)
+                {
+                    if (user.ModifiedPropertyNames.Contains("Username"))
+                    {
+                        await _userDatabase.UpdateNamesFromActiveDirectoryAsync(user, cancellationToken);
+                        await _timelineService.AssignNewUsernameNameInTimelinesAsync(user, cancellationToken);
+                        await CheckAndUpdateUserLoginNameAsync(user, cancellationToken);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, $"Exception occured during sync of user names from Active Directory.");
+            }
+
+            _logger.LogInformation("Completed sync of user names from Active Directory");
+        }
+
+        [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+        public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+        {
+            _logger.LogInformation("Starting sync of user names from Active Directory...");
+
+            foreach (var user in await _userDatabase.GetAllAsync())
+            {
+                try
+                {
+                    string username = user.Username;
+                    string existingUserWithName;
+
+                    try
+                    {
+                        PrincipalContext ctx;
+                        if (!string.IsNullOrEmpty(user.Credentials) && !string.IsNullOrEmpty(user.Domain))
+                        {
+                            string[] authUser = user.Credentials.Split('|');
+                            string u = authUser[0];
+                            string pass = authUser[1];
+                            ctx = new PrincipalContext(ContextType.Domain, user.Domain, u, pass);
+                        }
+                        else
+                        {
+                            ctx = new PrincipalContext(ContextType.Domain);
+                        }
+
+                        SecurityIdentifier sid = new SecurityIdentifier(user.SID);
+                        UserPrincipal existingUser = UserPrincipal.FindByIdentity(ctx, IdentityType.Sid, sid.ToString());
+
+                        if (existingUser == null)
+                        {
+                            existingUser =
+                                UserPrincipal.FindByIdentity(ctx, IdentityType.UserPrincipalName, $"{username}@{user.Domain}") ??
+                                UserPrincipal.FindByIdentity(ctx, IdentityType.Name, username) ??
+                                UserPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, $"CN={username},DC={user.Domain}");
+                        }
+
+                        if (existingUser != null)
+                        {
+                            string currentUsername = existingUser.UserPrincipalName;
+                            string existingUserSid = existingUser.Sid.ToString();
+                            if (existingUserSid != user.SID)
+                            {
+                                await _userDatabase.ChangeUserSIDAsync(user.Id, existingUserSid, cancellationToken);
+                            }
+
+                            existingUser = UserPrincipal.FindByIdentity(ctx, IdentityType.Sid, sid.ToString());
+                            if (existingUser != null)
+                            {
+                                currentUsername = existingUser.UserPrincipalName;
+                            }
+
+                            existingUserWithName = await GetUserWithNameAsync(currentUsername, cancellationToken);
+
+                            if (existingUser != null &&
+                                (string.IsNullOrEmpty(existingUserWithName) ||
+                                (existingUserWithName == username && existingUser.UserPrincipalName != username)))
+                            {
+                                var usernameParts = currentUsername != null ? currentUsername.Split('@') : new string[] { currentUsername, user.Domain };
+                                var mainUsername = usernameParts[0];
+                                var domainName = usernameParts[1];
+
+                                if (!string.IsNullOrEmpty(mainUsername) &&
+                                    mainUsername != username &&
+                                    username.Contains(mainUsername + "_"))
+                                {
+                                    if (!string.IsNullOrEmpty(domainName) && user.Domain != domainName)
+                                    {
+                                        await _userDatabase.ChangeUserDomainAsync(user.Id, domainName, cancellationToken);
+                                    }
+
+                                    if (user.Username != mainUsername)
+                                    {
+                                        await _timelineService.AssignNewUsernameNameInTimelinesAsync(user, mainUsername, null, cancellationToken);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogWarning($"Failed checking AD information for user: {user.Username} Message: {ex.Message}");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, $"Failed checking AD information for user");
+                }
+            }
+
+            _logger.LogInformation("Completed sync of user names from Active Directory");
+        }
+
+        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+        {
+            ServerUser[] users;
+
+            try
+            {
+                var tasks = userSources.Select(u => GetOrCreateUserInternalAsync(u, cancellationToken)).ToList();
+                users = (await Task.WhenAll(tasks)).Select(r => r.User).ToArray();
+            }
+            catch (Exception ex)
+            {
+                if (ex.GetInnermostException() is LicenseExhaustedException)
+                {
+                    users = null;
+                }
+                else
+                {
+                    throw;
+                }
+            }
+
+            return users;
+        }
+
+        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(
+            IUserSource userSource,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                var (getOrCreateResult, user) =
+                    await GetOrCreateUserInternalAsync(userSource, cancellationToken);
+
+                if (getOrCreateResult == GetOrCreateUserResult.UserCreated)
+                {
+                    _notificationService.RaiseNewUser(userSource, user);
+                }
+
+                return getOrCreateResult;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Exception in GetOrCreateUserAsync");
+                return GetOrCreateUserResult.Failed;
+            }
+        }
+
+        public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+        {
+            int userId = userSource.UserId;
+            var value = await UserContextProvider.WithNoUserContext(() =>
+                _userDatabase.GetAsyncOrDefaultAsync(userId, cancellationToken));
+            value.SetOriginal();
+            return value;
+        }
+
+        public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+        {
+            _logger.LogInformation($"Creating ManicTime user...");
+
+            ServerUser user = null;
+
+            // Keep in a lock to avoid creating same user twice
+            var key =
+                manicTimeUser is ServerUser serverUser &&
+                serverUser.ClientId is Guid clientId &&
+                clientId != Guid.Empty
+                ? clientId.ToString()
+                : "*";
+
+            try
+            {
+                await _getOrCreateUserLock.LockAsync(key, async cancellationToken =>
+                {
+                    try
+                    {
+                        user = manicTimeUser as ServerUser;
+                        string username;
+                        string authenticationType;
+                        if (manicTimeUser is ServerUser serverUser2)
+                        {
+                            username = serverUser2.Username ?? manicTimeUser.UserName;
+                            authenticationType = serverUser2.AuthenticationType;
+                        }
+                        else
+                        {
+                            username = manicTimeUser.UserName;
+                            authenticationType = $"converted from {manicTimeUser.GetType().Name}";
+                        }
+
+                        if (user is null)
+                        {
+                            user = new ServerUser(_globalAppSettings.ServerUser)
+                            {
+                                IsAdministrator = false,
+                                Username = username,
+                                ComputerName = manicTimeUser.IsComputer ? username : null,
+                                Domain = manicTimeUser.Domain,
+                                SID = manicTimeUser.SID,
+                                UserType = manicTimeUser.UserType,
+                                AuthenticationType = authenticationType,
+    #if DEBUG
+                                HideAsTrialUser = true,
+    #endif
+                                Created = DateTimeOffset.Now,
+                            };
+                        }
+
+                        var tags = await _timelineService.TagDatabase.AddDefaultTagTemplatesToUserAsync(user, cancellationToken);
+
+                        _licenseReader.IncrementIssuedLicenses();
+
+                        var initialSetup = !_userDatabase.HasUsers();
+                        var createdUser = await _userDatabase.CreateAsync(user, cancellationToken);
+                        _logger.LogInformation($"User has been created, Id: {createdUser.Id}");
+
+                        if (createdUser.UserType == UserType.Sql && _passwordHasher.HasDefaultPassword(createdUser))
+                        {
+                            _logger.LogInformation($"Using default database password for user '{user.Username}'");
+                        }
+
+                        try
+                        {
+                            _globalAppSettings.LastUserCreated = DateTimeOffset.Now;
+
+                            if (!initialSetup)
+                            {
+                                var administratorRole = await _serverRoleDatabase.GetAsyncOrDefaultAsync(ServerRoleConstants.Administrator, cancellationToken);
+                                if (administratorRole != null && administratorRole.Members.Any())
+                                {
+                                    var userIds = administratorRole.Members.Select(m => m.ServerUserId).ToArray();
+                                    _notificationService.PushNotification(new Notification("new_user_created", createdUser, null), userIds);
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogWarning(ex, "Failed to push notification about new user being created");
+                        }
+                    }
+                    catch (Exception e) when (e.GetInnermostException() is LicenseExhaustedException)
+                    {
+                        _logger.LogInformation(e.GetInnermostException().Message);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogWarning(ex, "Failed to create new user");
+                    }
+                }, cancellationToken);
+            }
+            catch (OperationCanceledException) { }
+
+            return user;
+        }
+
+        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        {
+            _logger.LogInformation($"Unlocking user...");
+            user.ModifiedPropertyNames.Add(nameof(ServerUser.IsLocked));
+
+            var setNamesResult = await _userDatabase.SetAsync(user, cancellationToken);
+
+            _logger.LogInformation($"User has been unlocked");
+
+            return setNamesResult;
+        }
+
+        public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        {
+            _logger.LogInformation($"Locking user...");
+
+            user.ModifiedPropertyNames.Add(nameof(ServerUser.IsLocked));
+            var setResult = await _userDatabase.SetAsync(user, cancellationToken);
+            ClearCachedUserTokens(setResult);
+
+            _logger.LogInformation($"User has been locked");
+
+            return setResult;
+        }
+
+        public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
+        {
+            _logger.LogInformation($"Setting primary team...");
+
+            var result = await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
+            return result;
+        }
+    }
+}
