@@ -74,6 +74,19 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
         [SupportedOSPlatform("windows")]
+        public Task<ActiveDirectoryUser?> FindUserInActiveDirectoryAsync(string username, CancellationToken cancellationToken)
+        {
+            return Task.Run(() =>
+            {
+                using var context = new PrincipalContext(ContextType.Domain);
+                using var userPrincipal = UserPrincipal.FindByIdentity(context, username);
+                return userPrincipal == null
+                    ? null
+                    : new ActiveDirectoryUser(userPrincipal.DisplayName, userPrincipal.EmailAddress);
+            }, cancellationToken);
+        }
+
+        [SupportedOSPlatform("windows")]
         private string? GetDisplayName(string username, ContextType contextType)
         {
             try

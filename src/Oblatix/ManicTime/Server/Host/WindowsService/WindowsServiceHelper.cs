@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Host.WindowsService;
+
+public static class WindowsServiceHelper
+{
+    public static string ServiceName => "TimeTrackingServer";
+}

@@ -1,0 +1,51 @@
+using Autofac;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>
+/// Registers the server's services beside LicensingModule and MyTimelinesModule.
+/// </summary>
+public class ServerModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        // Settings and the current user context.
+        builder.RegisterType<GlobalAppSettings>().SingleInstance();
+        builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>().InstancePerLifetimeScope();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<CurrentUserContext>().As<IUserContextScopeFactory>().As<IUserAccessor>().As<IAuthorizationTokenAccessor>().SingleInstance();
+
+        // Stores.
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+
+        // Windows users: the domain on Windows, the stand-in accounts file elsewhere.
+        if (OperatingSystem.IsWindows())
+        {
+            builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        }
+        else
+        {
+            builder.RegisterType<WindowsAccountDirectory>().SingleInstance();
+            builder.RegisterType<StandInWindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        }
+
+        // Users.
+
+        // Licensing.
+
+        // Settings pages.
+
+        // Timelines and tags.
+
+        // Small parts.
+    }
+}

@@ -1,0 +1,20 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Shared.Multitenancy;
+
+public interface IMultitenancySettings
+{
+    bool Enabled { get; }
+}
+
+public class MultitenancySettings : IMultitenancySettings
+{
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public MultitenancySettings(GlobalAppSettings globalAppSettings)
+    {
+        _globalAppSettings = globalAppSettings;
+    }
+
+    public bool Enabled => _globalAppSettings.GetSnapshot().MultitenancyEnabled();
+}
