@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Security;
+
+/// <summary>
+/// The kind of resource a ResourceKey names; ResourceKey writes it as its number.
+/// </summary>
+public enum ResourceType
+{
+    Server
+}
