@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.Logging;
 
 namespace Server.Shell;
@@ -60,6 +61,7 @@ public class WebHostController
         app.UseRouting();
         app.UseAuthentication();
         app.UseMiddleware<UserContextMiddleware>();
+        app.UseUi();
         app.UseAuthorization();
         app.MapControllers();
         return app;

@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -47,5 +48,6 @@ public class ServerModule : Module
         // Timelines and tags.
 
         // Small parts.
+        builder.RegisterType<RequestTypeCache>().SingleInstance();
     }
 }
