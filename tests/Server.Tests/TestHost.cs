@@ -55,7 +55,7 @@ public sealed class TestHost : IAsyncDisposable
         prepare?.Invoke(dataFolder);
 
         var app = WebHostController.BuildHost(["--DataFolder", dataFolder, "--WindowsAccountsFile", accounts,
-            "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+            "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--applicationName", "Server.Tests"]);
         await app.StartAsync();
         return new TestHost(app, dataFolder);
     }
