@@ -6,58 +6,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    /// <summary>
-    /// All three reset entry points share one routine and differ only in which mail type is sent.
-    /// </summary>
-    public Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken) =>
-        SetPasswordUser.SetNewPasswordAsync(manicTimeUser, SetPasswordUser.SetPasswordEmailType.ForgotPassword,
-            cancellationToken);
-
-    public Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken) =>
-        SetPasswordUser.SetNewPasswordAsync(manicTimeUser, SetPasswordUser.SetPasswordEmailType.PasswordSet,
-            cancellationToken);
-
-    public Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken) =>
-        SetPasswordUser.SetNewPasswordAsync(manicTimeUser, SetPasswordUser.SetPasswordEmailType.AdministratorSet,
-            cancellationToken);
-
-    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-    {
-        var user = await ServerUsers.GetUserByUserIdAsync(userId, cancellationToken).ConfigureAwait(false);
-        if (user is null)
-        {
-            throw new ApplicationException($"User with id {userId} was not found.");
-        }
-
-        // String equality is ordinal and case-sensitive, so a change in case alone is still
-        // written.
-        if (user.Email == email)
-        {
-            // e-mail is the same.
-            return;
-        }
-
-        await ServerUsers.SetUserEmailAsync(userId, email, cancellationToken).ConfigureAwait(false);
-    }
-
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        await ServerUsers.RemoveAllExpiredPasswordResetsAsync(cancellationToken).ConfigureAwait(false);
-    }
-
-    public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-    {
-        var user = await ServerUsers.GetUserOrThrowAsync(userId, cancellationToken).ConfigureAwait(false);
-        // An unchanged error is not written again.
-        if (user.MailError == mailError)
-        {
-            return;
-        }
-
-        await ServerUsers.SetMailErrorToUserAsync(userId, mailError, cancellationToken).ConfigureAwait(false);
-    }
-
-
     [SupportedOSPlatform("windows")]
     private async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
@@ -133,17 +81,6 @@ public partial class UserService : IUserService
         await ServerUsers.SetUserShiftNumberPeriodSettingAsync(userId, [], cancellationToken).ConfigureAwait(false);
     }
 
-
-    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-    {
-        var timelines = await ServerUsers.GetAllTimelinesOfUserAsync(userId, cancellationToken).ConfigureAwait(false);
-        // Each timeline is deleted separately. A failure part way through leaves the remaining
-        // timelines in place.
-        foreach (var timeline in timelines)
-        {
-            await ServerUsers.DeleteTimelineAsync(timeline.TimelineId, cancellationToken).ConfigureAwait(false);
-        }
-    }
 
 
     public IUserSource CreateUserSource(string username, string? displayName = null, string? password = null,

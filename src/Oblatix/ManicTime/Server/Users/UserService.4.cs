@@ -99,10 +99,10 @@ namespace Oblatix.ManicTime.Server.Users
             var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
             // Only timelines owned by this user are deleted, one at a time, in the order the
             // timeline service returns them.
-            var userTimelines = timelines.Where(tm => tm.OwnerUserId == userId);
+            var userTimelines = timelines.Where(tm => tm.OwnerId == userId);
             foreach (var timeline in userTimelines)
                 await _timelineService
-                    .DeleteTimelineAsync(timeline.TimelineKey, deleteAccessReason: "DeleteUser", null, cancellationToken)
+                    .DeleteTimelineAsync(timeline.TimelineKey, reason: "DeleteUser", null, cancellationToken)
                     .ConfigureAwait(false);
         }
 

@@ -29,7 +29,7 @@ namespace Oblatix.ManicTime.Server.Users
 
 		public async Task<bool> HasAnyUserRecordsAsync(CancellationToken cancellationToken)
 		{
-			var license = _licenseReader.Read();
+			var license = _licenseReader.GetLicense();
 			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with
 			{
 				IncludeArchived = false,
@@ -38,7 +38,7 @@ namespace Oblatix.ManicTime.Server.Users
 			// With no license the limit is 1, so true only while no non-archived users exist; with
 			// a license, true while the count is below its user count, e.g. 4 users under a limit
 			// of 5.
-			return users.Length < (license?.Info.UserCount ?? 1);
+			return users.Length < (license?.LicenseReference.Quantity ?? 1);
 		}
 
 		public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)

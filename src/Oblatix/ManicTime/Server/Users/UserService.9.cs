@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users
 				// kept; if none matches, or another mode is used, the first user in the group is
 				// kept.
 				var activeUser = windowsUser is not null
-					? usersWithServerUsername.SingleOrDefault(x => x.UserKey == windowsUser.SecurityIdentifier.Value)
+					? usersWithServerUsername.SingleOrDefault(x => x.UserKey == windowsUser.UserKey)
 					   ?? usersWithServerUsername[0]
 					: usersWithServerUsername[0];
 				var i = 0;
