@@ -1,9 +1,19 @@
 using Autofac;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Leave;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -39,6 +49,19 @@ public class ServerModule : Module
         }
 
         // Users.
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterType<NotificationService>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<TokenGenerator>().SingleInstance();
+        builder.RegisterType<TeamMembersChecker>().SingleInstance();
+        builder.RegisterType<VisibleUsersChecker>().SingleInstance();
 
         // Licensing.
 
