@@ -50,6 +50,7 @@ public class WebHostController
         builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
+            container.RegisterModule<LicensingModule>();
             container.RegisterModule<ServerModule>();
         });
 

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
@@ -41,6 +42,8 @@ public class ServerModule : Module
         // Users.
 
         // Licensing.
+        builder.RegisterType<LicenseReader>().AsSelf().As<ILicenseReader>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().SingleInstance();
 
         // Settings pages.
 
