@@ -8,14 +8,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 [Route("ui-api/license")]
 public class LicenseController : Controller
 {
-    private readonly LicenseDataProvider _licenseDataProvider;
+    private readonly ILicenseInfoProvider _licenseInfoProvider;
     private readonly LicenseReader _licenseReader;
     private readonly LicenseWriter _licenseWriter;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 
     public LicenseController(IServiceProvider serviceProvider, IAuthorizationTokenAccessor authorizationTokenAccessor)
     {
-        _licenseDataProvider = serviceProvider.GetRequiredService<LicenseDataProvider>();
+        _licenseInfoProvider = serviceProvider.GetRequiredService<ILicenseInfoProvider>();
         _licenseReader = serviceProvider.GetRequiredService<LicenseReader>();
         _licenseWriter = serviceProvider.GetRequiredService<LicenseWriter>();
         _authorizationTokenAccessor = authorizationTokenAccessor;
@@ -69,7 +69,7 @@ public class LicenseController : Controller
         {
             // Input is trimmed so pasted whitespace does not make a valid key fail. Null inputs
             // stay null.
-            var result = _licenseDataProvider.CheckLicenseKey(licenseName?.Trim(), licenseKey?.Trim());
+            var result = _licenseInfoProvider.GetLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
             // A null result maps to Invalid. An expired result maps to Expired. Anything else is
             // valid and carries its upgrade date and quantity.
             return result switch
