@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -64,6 +65,8 @@ public class ServerModule : Module
         builder.RegisterType<VisibleUsersChecker>().SingleInstance();
 
         // Licensing.
+        builder.RegisterType<LicenseReader>().AsSelf().As<ILicenseReader>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().SingleInstance();
 
         // Settings pages.
 
