@@ -41,6 +41,7 @@ public class WebHostController
         {
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
+            ApplicationName = typeof(WebHostController).Assembly.GetName().Name,
         });
 
         // A relative data folder is taken from the program's folder.
