@@ -41,7 +41,6 @@ public class WebHostController
         {
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
-            ApplicationName = typeof(WebHostController).Assembly.GetName().Name,
         });
 
         // A relative data folder is taken from the program's folder.
