@@ -54,7 +54,7 @@ public class WebHostController
             container.RegisterModule<ServerModule>();
         });
 
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddControllers().AddApplicationPart(typeof(WebHostController).Assembly).AddNewtonsoftJson();
         builder.Services.AddServerAuthentication();
 
         var app = builder.Build();
