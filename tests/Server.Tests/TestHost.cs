@@ -89,10 +89,11 @@ public sealed class TestHost : IAsyncDisposable
     /// Runs what follows as the user, with the token that the user's server roles give, as a
     /// signed-in request does.
     /// </summary>
-    public async Task<IDisposable> RunAsAsync(ServerUser user)
+    public Task<IDisposable> RunAsAsync(ServerUser user)
     {
-        var token = await Resolve<ServerRoleDatabase>().GetAuthorizationTokenAsync(user, default);
-        return Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopesFactory.Create(user.UserId)));
+        // Not async: a user context set inside an async method would not flow back to the caller.
+        var token = Resolve<ServerRoleDatabase>().GetAuthorizationTokenAsync(user, default).GetAwaiter().GetResult();
+        return Task.FromResult(Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopesFactory.Create(user.UserId))));
     }
 
     public async ValueTask DisposeAsync()
