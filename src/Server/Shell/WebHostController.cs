@@ -3,6 +3,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Logging;
 
@@ -51,6 +52,7 @@ public class WebHostController
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
             container.RegisterModule<ServerModule>();
+            container.RegisterModule<MyTimelinesModule>();
         });
 
         builder.Services.AddControllers().AddNewtonsoftJson();

@@ -1,10 +1,13 @@
 using Autofac;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -45,6 +48,11 @@ public class ServerModule : Module
         // Settings pages.
 
         // Timelines and tags.
+        builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
 
         // Small parts.
     }
