@@ -55,7 +55,8 @@ public class WebHostController
             container.RegisterModule<MyTimelinesModule>();
         });
 
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        // The controllers live here also when another assembly (a test runner) is the application.
+        builder.Services.AddControllers().AddApplicationPart(typeof(WebHostController).Assembly).AddNewtonsoftJson();
         builder.Services.AddServerAuthentication();
 
         var app = builder.Build();
