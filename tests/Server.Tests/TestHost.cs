@@ -91,7 +91,7 @@ public sealed class TestHost : IAsyncDisposable
     /// </summary>
     public Task<IDisposable> RunAsAsync(ServerUser user)
     {
-        // Not async: the context is set in the caller's flow, as the middleware sets it.
+        // Not async: a user context set inside an async method would not flow back to the caller.
         var token = Resolve<ServerRoleDatabase>().GetAuthorizationTokenAsync(user, default).GetAwaiter().GetResult();
         return Task.FromResult(Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopesFactory.Create(user.UserId))));
     }

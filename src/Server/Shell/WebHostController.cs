@@ -3,6 +3,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.Logging;
@@ -53,8 +54,10 @@ public class WebHostController
         {
             container.RegisterModule<LicensingModule>();
             container.RegisterModule<ServerModule>();
+            container.RegisterModule<MyTimelinesModule>();
         });
 
+        // The controllers live here also when another assembly (a test runner) is the application.
         builder.Services.AddControllers().AddApplicationPart(typeof(WebHostController).Assembly).AddNewtonsoftJson();
         builder.Services.AddServerAuthentication();
 

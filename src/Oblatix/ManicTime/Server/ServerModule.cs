@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -16,7 +17,9 @@ using Oblatix.ManicTime.Shared.Leave;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -72,6 +75,11 @@ public class ServerModule : Module
         // Settings pages.
 
         // Timelines and tags.
+        builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
 
         // Small parts.
         builder.RegisterType<RequestTypeCache>().SingleInstance();
