@@ -26,6 +26,3 @@ namespace Oblatix.ManicTime.Shared.Rules.Impl { }
 namespace Oblatix.ManicTime.Shared.RuleSets { }
 namespace Oblatix.ManicTime.Shared.Support { }
 namespace Oblatix.ManicTime.Shared.UserSettings { }
-namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login.Model { }
-namespace Oblatix.ManicTime.Shared.Helpers { }
-namespace Oblatix.ManicTime.Shared.Tags { }
