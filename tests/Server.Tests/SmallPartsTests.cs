@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.Extensions.Options;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Ui;
@@ -47,6 +48,21 @@ public class SmallPartsTests
         await new[] { new Item("a", 1), new Item("b", 2) }.ToAsyncEnumerable().WriteToNdJsonStreamAsync(stream);
 
         Assert.Equal("{\"name\":\"a\",\"count\":1}\n{\"name\":\"b\",\"count\":2}\n", Encoding.UTF8.GetString(stream.ToArray()));
+    }
+
+    [Fact]
+    public async Task UiOutputFormatterWritesIndentedCamelCasedJsonOnly()
+    {
+        var http = new DefaultHttpContext { Response = { Body = new MemoryStream() } };
+        OutputFormatterWriteContext Context(string contentType) =>
+            new(http, (stream, encoding) => new StreamWriter(stream, encoding), typeof(Item), new Item("a", 1)) { ContentType = contentType };
+
+        Assert.False(UiRequestJsonOutputFormatter.Default.CanWriteResult(Context("text/plain")));
+        var context = Context("application/json");
+        Assert.True(UiRequestJsonOutputFormatter.Default.CanWriteResult(context));
+        await UiRequestJsonOutputFormatter.Default.WriteAsync(context);
+
+        Assert.Equal("{\n  \"name\": \"a\",\n  \"count\": 1\n}", Encoding.UTF8.GetString(((MemoryStream)http.Response.Body).ToArray()).ReplaceLineEndings("\n"));
     }
 
     [Theory]

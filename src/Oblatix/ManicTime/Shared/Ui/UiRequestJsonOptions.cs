@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Oblatix.ManicTime.Shared.Ui;
 
@@ -12,5 +13,5 @@ public static class UiRequestJsonOptions
     public static readonly JsonSerializerOptions DefaultNotIndented = Create(false);
 
     private static JsonSerializerOptions Create(bool indented) =>
-        new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = indented };
+        new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = indented, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 }
