@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
-using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -69,17 +68,21 @@ public class TimelineTests
 
     /// <summary>
     /// A host with the administrator (user 1) and Anna (user 2), who owns a server tag timeline
-    /// and a laptop timeline.
+    /// and a laptop timeline, written to Timelines.json as README describes it (no ids).
     /// </summary>
     private static async Task<(TestHost Host, ServerUser Admin, ServerUser Anna)> StartWithUsersAsync()
     {
-        var host = await TestHost.StartAsync();
+        var host = await TestHost.StartAsync(folder => File.WriteAllText(Path.Combine(folder, "Timelines.json"), """
+            [
+              { "TimelineKey": "anna-tags", "OwnerId": 2, "DeviceName": "Laptop", "Schema": { "Type": { "Name": "ServerTags" } },
+                "TagActivities": [ { "StartTime": "2024-01-01T09:00:00", "EndTime": "2024-01-01T10:00:00", "Tags": "Work, ProjectA" } ] },
+              { "TimelineKey": "anna-laptop", "OwnerId": 2, "DeviceName": "Laptop", "Schema": { "Type": { "Name": "ComputerUsage" } },
+                "TagActivities": [ { "StartTime": "2024-01-01T11:00:00", "EndTime": "2024-01-01T12:00:00", "Tags": "Work, ProjectB" } ] }
+            ]
+            """));
         var users = host.Resolve<IUserDatabase>();
         var admin = await users.SaveAsync(ServerUser.CreateNew("Windows", "S-1-5-21-1-1-1-1001", "EXAMPLE\\admin", "Admin User"), default);
         var anna = await users.SaveAsync(ServerUser.CreateNew("Windows", "S-1-5-21-1-1-1-1003", "EXAMPLE\\anna", "Anna Example"), default);
-        var timelines = host.Resolve<ITimelineService>();
-        await timelines.SaveTimelineAsync(NewTimeline("anna-tags", anna.UserId, ServerTagTimelineService.SchemaTypeName, "Work, ProjectA"), default);
-        await timelines.SaveTimelineAsync(NewTimeline("anna-laptop", anna.UserId, "ComputerUsage", "Work, ProjectA", "Work, ProjectB"), default);
         return (host, admin, anna);
     }
 
@@ -95,8 +98,9 @@ public class TimelineTests
             await host.Resolve<MyTimelinesControllerService>().MergeTimelineIntoServerTagTimelineAsync("anna-laptop", default);
         }
 
-        Assert.Null(await timelines.GetTimelineAsync("anna-laptop", default));
-        var merged = (await timelines.GetTimelineAsync("anna-tags", default))!.TagActivities;
+        var stored = await timelines.GetTimelinesAsync(default);
+        Assert.DoesNotContain(stored, t => t.TimelineKey == "anna-laptop");
+        var merged = Assert.Single(stored, t => t.TimelineKey == "anna-tags").TagActivities;
         Assert.Equal(["Work, ProjectA", "Work, ProjectB"], merged.Select(a => a.Tags));
     }
 

@@ -32,7 +32,7 @@ public class TimelineService : ITimelineService
                 timeline.Id = timelines.Select(t => t.Id).DefaultIfEmpty().Max() + 1;
             }
 
-            timelines.RemoveAll(t => t.Id == timeline.Id);
+            timelines.RemoveAll(t => t.TimelineKey == timeline.TimelineKey);
             timelines.Add(timeline);
             return timeline;
         }));
