@@ -27,6 +27,13 @@ public class WindowsAccountDirectory
             a.AccountName.Equals(name, StringComparison.OrdinalIgnoreCase) ||
             a.AccountName.Split('\\')[^1].Equals(name, StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>
+    /// Whether DOMAIN\name is an account of the file and the password is its own, as a Windows
+    /// credential check answers.
+    /// </summary>
+    public bool ValidateCredentials(string domain, string username, string? password) =>
+        Accounts.Any(a => a.AccountName.Equals($"{domain}\\{username}", StringComparison.OrdinalIgnoreCase) && a.Password == password);
+
     public WindowsAccount? FindBySid(string sid) =>
         Accounts.FirstOrDefault(a => a.Sid.Equals(sid, StringComparison.OrdinalIgnoreCase));
 }

@@ -93,7 +93,6 @@ public class SettingsPagesTests
     [Theory]
     [InlineData("Windows", "", ClientValidStatus.Invalid)]
     [InlineData("Windows", "name", ClientValidStatus.Invalid)]
-    [InlineData("Windows", "DOMAIN\\name", ClientValidStatus.Invalid)]
     [InlineData("ManicTime", "Anna", ClientValidStatus.Valid)]
     [InlineData("ManicTime", "ben", ClientValidStatus.Disabled)]
     [InlineData("ManicTime", "nobody", ClientValidStatus.Invalid)]
@@ -105,6 +104,21 @@ public class SettingsPagesTests
         await users.SaveAsync(ServerUser.CreateNew("ManicTime", "ben", "ben", "Ben", lockSecretHash: "secret"), default);
 
         var status = await GetJsonAsync(host, "/ui-api/setup/checkUser?updateClientPassword=false&clientUsername=" + Uri.EscapeDataString(name));
+
+        Assert.Equal((int)expected, (int)status);
+    }
+
+    [Theory]
+    [InlineData("EXAMPLE\\admin", "admin-pw", true, ClientValidStatus.Valid)]
+    [InlineData("EXAMPLE\\plain", "admin-pw", true, ClientValidStatus.Invalid)]
+    [InlineData("OTHER\\admin", "admin-pw", true, ClientValidStatus.Invalid)]
+    [InlineData("EXAMPLE\\plain", "wrong", false, ClientValidStatus.Valid)]
+    [InlineData("EXAMPLE\\admin", "admin-pw", false, ClientValidStatus.Invalid)]
+    public async Task CheckUserChecksTheWindowsAccountWithThePostedOrStoredPassword(string name, string password, bool updateClientPassword, ClientValidStatus expected)
+    {
+        await using var host = await StartAsync("""{ "AuthenticationType": "Windows", "DeploymentContent": { "Server": { "Password": "plain-pw" } } }""");
+
+        var status = await GetJsonAsync(host, $"/ui-api/setup/checkUser?clientUsername={Uri.EscapeDataString(name)}&clientPassword={password}&updateClientPassword={updateClientPassword}");
 
         Assert.Equal((int)expected, (int)status);
     }

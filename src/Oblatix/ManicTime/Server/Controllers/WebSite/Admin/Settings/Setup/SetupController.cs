@@ -6,10 +6,12 @@ using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login.Model;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
@@ -119,7 +121,9 @@ public class SetupController(
                 clientPassword = deploymentContent?.Server?.Password;
             }
 
-            return CheckWindowsUser(p[0], p[1], clientPassword)
+            return (OperatingSystem.IsWindows()
+                    ? CheckWindowsUser(p[0], p[1], clientPassword)
+                    : HttpContext.RequestServices.GetRequiredService<WindowsAccountDirectory>().ValidateCredentials(p[0], p[1], clientPassword))
                 ? ClientValidStatus.Valid
                 : ClientValidStatus.Invalid;
         }
