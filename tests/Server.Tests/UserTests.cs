@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Persistence;
+using Oblatix.ManicTime.Shared.Settings.Work;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -117,6 +118,10 @@ public class UserTests
         Assert.Equal(7, (await service.SetPrimaryTeamAsync(plain.UserId, 7, default))!.PrimaryTeamId);
         Assert.True((await service.DeactivateAsync(plain, default)).Deactivated);
         Assert.True((await FindAsync(host, plain.UserId))!.Deactivated);
+        var stored = File.ReadAllText(Path.Combine(host.DataFolder, "Users.json"));
+        await service.DeactivateAsync(ServerUser.CreateNew("Windows", "S-8", "unknown", "Unknown"), default);
+        await service.DeactivateAsync(plain with { UserId = 99 }, default);
+        Assert.Equal(stored, File.ReadAllText(Path.Combine(host.DataFolder, "Users.json")));
         Assert.True((await service.ArchiveDomainUserAsync(twin))!.Deactivated);
 
         await service.RenameDuplicateUsernames(default);
@@ -183,6 +188,11 @@ public class UserTests
         await host.Resolve<ITimelineService>().SaveTimelineAsync(new Timeline { TimelineKey = "t", OwnerId = user.UserId }, default);
         await host.Resolve<IUserDatabase>().SetUserViewAccessPermissionsAsync(user.UserId, [1], default);
         await host.Resolve<IUserDatabase>().SetCustomWorkTimeSettingsAsync(user.UserId, new { Hours = 6 }, default);
+        using (var updater = await host.Resolve<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(default))
+        {
+            updater.SetWorkTimeCustomWorkTime([new() { UserId = user.UserId }, new() { UserId = admin.UserId }, new() { UserId = user.UserId }]);
+            await updater.CommitAsync(default);
+        }
         new JsonStore<LeaveRequest>(configuration, "LeaveRequests").Update(r => r.AddRange([new(1, user.UserId, manager.UserId), new(2, admin.UserId, manager.UserId)]));
         using (var updater = await host.Resolve<GlobalAppSettings>().GetUpdaterAsync(SettingsScopesFactory.Create(user.UserId), null, default))
         {
@@ -202,11 +212,30 @@ public class UserTests
         Assert.Equal([admin.UserId, manager.UserId], (await host.Resolve<IUserDatabase>().GetAllAsync()).Select(u => u.UserId));
         Assert.Equal(2, (await host.Resolve<TeamDatabase>().GetAllAsync(default))[0].Members.Length);
         Assert.Null(host.Resolve<GlobalAppSettings>().GetSnapshot(SettingsScopesFactory.Create(user.UserId)).Get<string>("Color"));
+        Assert.Equal([admin.UserId], host.Resolve<GlobalAppSettings>().GetSnapshot().Get<List<CustomWorkTime>>("WorkTimeCustomWorkTime")!.Select(w => w.UserId));
         Assert.DoesNotContain($"\"{user.UserId}\"", File.ReadAllText(Path.Combine(host.DataFolder, "UserValues.json")));
 
         await service.DeleteAsync(manager.UserId, default);
         Assert.Null(await FindAsync(host, manager.UserId));
         Assert.Equal([new LeaveRequest(2, admin.UserId, null)], new JsonStore<LeaveRequest>(configuration, "LeaveRequests").Read());
+    }
+
+    [Fact]
+    public async Task ARemovedUsersIdIsNotGivenAgain()
+    {
+        await using var host = await TestHost.StartAsync(folder => File.WriteAllText(Path.Combine(folder, "ServerRoles.json"),
+            """[{ "Name": "Administrator", "Operations": ["ViewUsers"], "MemberUserIds": [1, 2] }]"""));
+        await host.SendAsync(HttpMethod.Get, "/any");
+        var boss = await SaveAsync(host, ServerUser.CreateNew("Windows", "S-9", "boss", "Boss"));
+        await host.Resolve<TeamDatabase>().SaveAsync(new Team(0, "Team", [new(1, []), new(boss.UserId, [Operation.ViewUsers])]), default);
+
+        await host.Resolve<UserService>().DeleteAsync(boss.UserId, default);
+        await host.SendAsync(HttpMethod.Get, "/any", TestHost.PlainAccount);
+
+        var plain = (await host.Resolve<IUserDatabase>().GetAllAsync()).Single(u => u.DisplayName == "Plain User");
+        Assert.Equal(3, plain.UserId);
+        Assert.Empty(await host.Resolve<ServerRoleDatabase>().GetRolesOfUserAsync(plain.UserId, default));
+        Assert.DoesNotContain((await host.Resolve<TeamDatabase>().GetAllAsync(default))[0].Members, m => m.UserId == plain.UserId);
     }
 
     [Theory]

@@ -72,6 +72,7 @@ namespace Oblatix.ManicTime.Server.Users
                 }
 
                 await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+                await RemoveUserCustomWorkTimesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
                 await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 

@@ -6,19 +6,22 @@ using Oblatix.ManicTime.Shared.Persistence;
 namespace Oblatix.ManicTime.Shared.Users;
 
 /// <summary>
-/// The users, kept in Users.json, and each user's named values (lists and settings), kept in
-/// UserValues.json.
+/// The users, kept in Users.json, each user's named values (lists and settings), kept in
+/// UserValues.json, and the highest user id ever given, kept in UserIds.json so that no id is given
+/// twice.
 /// </summary>
 public class UserDatabase : IUserDatabase
 {
     private readonly JsonStore<ServerUser> _users;
     private readonly JsonFile<Dictionary<int, Dictionary<string, JToken>>> _values;
+    private readonly JsonFile<UserIds> _ids;
     private readonly ServerRoleDatabase _serverRoleDatabase;
 
     public UserDatabase(IConfiguration configuration, ServerRoleDatabase serverRoleDatabase)
     {
         _users = new JsonStore<ServerUser>(configuration, "Users");
         _values = new JsonFile<Dictionary<int, Dictionary<string, JToken>>>(configuration, "UserValues");
+        _ids = new JsonFile<UserIds>(configuration, "UserIds");
         _serverRoleDatabase = serverRoleDatabase;
     }
 
@@ -39,7 +42,12 @@ public class UserDatabase : IUserDatabase
             var index = users.FindIndex(u => u.UserId == user.UserId);
             if (user.UserId == 0 || index < 0)
             {
-                user = user with { UserId = user.UserId != 0 ? user.UserId : users.Select(u => u.UserId).DefaultIfEmpty().Max() + 1 };
+                user = _ids.Update(ids =>
+                {
+                    var userId = user.UserId != 0 ? user.UserId : Math.Max(ids.Highest, users.Select(u => u.UserId).DefaultIfEmpty().Max()) + 1;
+                    ids.Highest = Math.Max(ids.Highest, userId);
+                    return user with { UserId = userId };
+                });
                 users.Add(user);
             }
             else
@@ -73,7 +81,7 @@ public class UserDatabase : IUserDatabase
         (await _serverRoleDatabase.GetRolesOfUserAsync(userId, cancellationToken).ConfigureAwait(false))
             .Any(r => r.Name == ServerRoleDatabase.AdministratorRoleName);
 
-    public Task UpdateServerUserAsync(ServerUser user, CancellationToken cancellationToken) => SaveAsync(user, cancellationToken);
+    public Task UpdateServerUserAsync(ServerUser user, CancellationToken cancellationToken) => Change(user.UserId, _ => user);
 
     public Task SetUserDisplayNameAsync(int userId, string displayName, CancellationToken cancellationToken) =>
         Change(userId, user => user with { DisplayName = displayName });
@@ -164,5 +172,10 @@ public class UserDatabase : IUserDatabase
             }
         });
         return Task.CompletedTask;
+    }
+
+    private class UserIds
+    {
+        public int Highest { get; set; }
     }
 }
