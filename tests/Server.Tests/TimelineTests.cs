@@ -68,7 +68,7 @@ public class TimelineTests
 
     /// <summary>
     /// A host with the administrator (user 1) and Anna (user 2), who owns a server tag timeline
-    /// and a laptop timeline, written to Timelines.json as README describes it (no ids).
+    /// and a laptop timeline, written to Timelines.json without ids.
     /// </summary>
     private static async Task<(TestHost Host, ServerUser Admin, ServerUser Anna)> StartWithUsersAsync()
     {
