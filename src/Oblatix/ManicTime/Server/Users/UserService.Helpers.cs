@@ -49,5 +49,5 @@ public partial class UserService : IUserService
     private async Task<string?> GetUserWithNameAsync(string username, CancellationToken cancellationToken) =>
         (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
             .Select(u => u.Username)
-            .FirstOrDefault(name => string.Equals(name, username, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(name => name.EqualsIgnoringCase(username));
 }
