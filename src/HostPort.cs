@@ -28,9 +28,8 @@ internal record HostPort(AddressKind Kind, string? Host, string? Port) {
 			return new HostPort(AddressKind.Empty, null, null);
 		}
 
-		// Input without the separator yields one part, so parts[1] throws; parts after the second
-		// are dropped.
+		// Input without the separator has no port; parts after the second are dropped.
 		var parts = value.Split(StringTable.Get(25404), StringSplitOptions.None);
-		return new HostPort(AddressKind.HostPort, parts[0], parts[1]);
+		return new HostPort(AddressKind.HostPort, parts[0], parts.Length > 1 ? parts[1] : null);
 	}
 }

@@ -80,7 +80,7 @@ public class SmallPartsTests
         // The separators are hidden strings of the absent table, so the text form has none.
         Assert.Equal("", HostPort.Empty.Format());
         Assert.Equal("host80", HostPort.Create(" host ", "80").Format());
-        Assert.Throws<IndexOutOfRangeException>(() => HostPort.Parse("host80"));
+        Assert.Equal(HostPort.Create("host80", null), HostPort.Parse("host80"));
     }
 
     [Theory]

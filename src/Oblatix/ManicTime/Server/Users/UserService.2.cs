@@ -32,9 +32,9 @@ public partial class UserService : IUserService
 
         var emailCount = await ServerUsers.GetEmailCountAsync(windowsUser.Email, cancellationToken)
             .ConfigureAwait(false);
-        // More than one stored user already has this directory address, so it is not assigned to
-        // this user as well.
-        if (emailCount > 1)
+        // Another stored user already has this directory address, so it is not assigned to this user
+        // as well. The count ignores case, so it holds the user's own address where only the case differs.
+        if (emailCount > (string.Equals(user.Email, windowsUser.Email, StringComparison.OrdinalIgnoreCase) ? 1 : 0))
         {
             throw new ApplicationException($"User {userName} cannot be found in active directory.");
         }

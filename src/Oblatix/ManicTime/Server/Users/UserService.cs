@@ -153,6 +153,7 @@ namespace Oblatix.ManicTime.Server.Users
                         {
                             ctx = new PrincipalContext(ContextType.Domain);
                         }
+                        using var _ = ctx;
 
                         SecurityIdentifier sid = new SecurityIdentifier(user.SID);
                         UserPrincipal existingUser = UserPrincipal.FindByIdentity(ctx, IdentityType.Sid, sid.ToString());
@@ -174,7 +175,8 @@ namespace Oblatix.ManicTime.Server.Users
                                 await _userDatabase.ChangeUserSIDAsync(user.Id, existingUserSid, cancellationToken);
                             }
 
-                            existingUser = UserPrincipal.FindByIdentity(ctx, IdentityType.Sid, sid.ToString());
+                            existingUser.Dispose();
+                            existingUser = UserPrincipal.FindByIdentity(ctx, IdentityType.Sid, existingUserSid);
                             if (existingUser != null)
                             {
                                 currentUsername = existingUser.UserPrincipalName;
@@ -205,6 +207,8 @@ namespace Oblatix.ManicTime.Server.Users
                                     }
                                 }
                             }
+
+                            existingUser?.Dispose();
                         }
                     }
                     catch (Exception ex)

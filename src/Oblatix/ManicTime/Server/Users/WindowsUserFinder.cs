@@ -94,7 +94,7 @@ namespace Oblatix.ManicTime.Server.Users
                 // Errors in one context are logged and yield null, so the loop moves on to the
                 // next context.
                 using var principal = new PrincipalContext(contextType);
-                var userPrincipal = UserPrincipal.FindByIdentity(principal, username);
+                using var userPrincipal = UserPrincipal.FindByIdentity(principal, username);
 
                 if (userPrincipal != null)
                 {
