@@ -57,7 +57,7 @@ public partial class UserService : IUserService
         // Passing an empty collection replaces the user's list with nothing.
         await ServerUsers.SetUserViewAccessPermissionsAsync(userId, [], cancellationToken).ConfigureAwait(false);
         await ServerUsers.SetUserEditAccessPermissionsAsync(userId, [], cancellationToken).ConfigureAwait(false);
-        await ServerUsers.SetReportSendersAsorEditableUserssAsync(userId, [], cancellationToken).ConfigureAwait(false);
+        await ServerUsers.SetReportSendersOrEditableUsersAsync(userId, [], cancellationToken).ConfigureAwait(false);
         await ServerUsers.SetReportReceiversAsync(userId, [], cancellationToken).ConfigureAwait(false);
         await ServerUsers.SetUserArAccessPermissionAsync(userId, [], cancellationToken).ConfigureAwait(false);
         await DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken).ConfigureAwait(false);

@@ -69,7 +69,7 @@ public interface IUserDatabase
     /// </summary>
     Task<bool> IsAllowedToEditForOtherUsersAsync(int userId, CancellationToken cancellationToken);
 
-    Task SetReportSendersAsorEditableUserssAsync(int userId, int[] userIds, CancellationToken cancellationToken);
+    Task SetReportSendersOrEditableUsersAsync(int userId, int[] userIds, CancellationToken cancellationToken);
 
     Task SetReportReceiversAsync(int userId, int[] userIds, CancellationToken cancellationToken);
 

@@ -109,7 +109,7 @@ public class UserDatabase : IUserDatabase
     public Task<bool> IsAllowedToEditForOtherUsersAsync(int userId, CancellationToken cancellationToken) =>
         Task.FromResult(GetValue(userId, "EditAccessPermissions") is JArray { Count: > 0 });
 
-    public Task SetReportSendersAsorEditableUserssAsync(int userId, int[] userIds, CancellationToken cancellationToken) =>
+    public Task SetReportSendersOrEditableUsersAsync(int userId, int[] userIds, CancellationToken cancellationToken) =>
         SetValue(userId, "ReportSendersOrEditableUsers", userIds);
 
     public Task SetReportReceiversAsync(int userId, int[] userIds, CancellationToken cancellationToken) =>
