@@ -12,7 +12,6 @@ public class LicensingTests
 {
     private const string MadeUpKey = "ABCD-EFGH";
 
-    // Signed-in requests need the users area (UserService).
     [Fact]
     public async Task AdministratorStoresATrialThatOutlivesARestart()
     {

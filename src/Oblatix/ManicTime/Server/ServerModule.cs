@@ -72,8 +72,6 @@ public class ServerModule : Module
         builder.RegisterType<LicenseReader>().AsSelf().As<ILicenseReader>().SingleInstance();
         builder.RegisterType<LicenseWriter>().SingleInstance();
 
-        // Settings pages.
-
         // Timelines and tags.
         builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<ServerTagTimelineService>().SingleInstance();
@@ -81,7 +79,7 @@ public class ServerModule : Module
         builder.RegisterType<TimelineLockService>().SingleInstance();
         builder.RegisterType<ErrorHelper>().SingleInstance();
 
-        // Small parts.
+        // UI requests.
         builder.RegisterType<RequestTypeCache>().SingleInstance();
     }
 }

@@ -5,7 +5,7 @@ using Oblatix.ManicTime.Shared.Persistence;
 
 namespace Server.Tests;
 
-public class CoreTests
+public class HostAndStoreTests
 {
     [Fact]
     public async Task TheStartedHostAnswersOverHttp()

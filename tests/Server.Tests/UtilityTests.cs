@@ -13,7 +13,7 @@ using Oblatix.ManicTime.Shared.Ui;
 
 namespace Server.Tests;
 
-public class SmallPartsTests
+public class UtilityTests
 {
     [Fact]
     public void StringProtectorNeedsKeyAndIvThenRoundTrips()

@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
 
-public class SettingsPagesTests
+public class AdminSettingsTests
 {
     private const string Screenshots = "/ui-api/screenshotsSettings";
 
