@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Server.Host.WindowsService;
 using Oblatix.ManicTime.Shared.Logging;
-using Server.Shell;
 using System;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
@@ -65,7 +64,6 @@ namespace Server.Shell
             }
             catch (Exception)
             {
-                ;
             }
         }
     }

@@ -43,7 +43,7 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
                     default:
                         // Thrown after the entry was already appended, so that text stays in the
                         // buffer for the next line.
-                        throw new ArgumentOutOfRangeException("lineEnding", lineEnding, null);
+                        throw new ArgumentOutOfRangeException(nameof(lineEnding), lineEnding, null);
                 }
             }
         }
