@@ -25,13 +25,13 @@ namespace Oblatix.ManicTime.Server
         /// </summary>
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var timelineData = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineData = await GetTimelineDataAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             return timelineData == null
                 ? $"Error on timeline {timelineKey}. {ex}"
                 : $"Error on timeline {timelineData.Item1}, {timelineData.Item2}, {timelineData.Item3}, {timelineData.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>?> GetTimelineDataAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {
@@ -47,12 +47,11 @@ namespace Oblatix.ManicTime.Server
                 ServerUser user = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId)
                     .ConfigureAwait(false)).SingleOrDefault();
 
-                Tuple<string, string, string, string> timelineData = Tuple.Create(
+                return Tuple.Create(
                     timelineKey,
                     user == null ? "" : user.DisplayName,
                     timeline.GetDeviceDisplayName(null),
                     timeline.Schema.Type.Name);
-                return timelineData;
             }
             catch (Exception ex)
             {

@@ -39,9 +39,9 @@ namespace Oblatix.ManicTime.Server.Security
             {
                 return null;
             }
-            var x = value.SplitFirst(";");
+            var typeAndId = value.SplitFirst(";");
             // int.Parse throws if the kind part is not a number.
-            return new ResourceKey((ResourceType)int.Parse(x.Item1), x.Item2);
+            return new ResourceKey((ResourceType)int.Parse(typeAndId.Item1), typeAndId.Item2);
         }
 
         #region Equality members

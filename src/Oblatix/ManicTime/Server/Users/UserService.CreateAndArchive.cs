@@ -99,7 +99,7 @@ public partial class UserService : IUserService
             return null;
         }
 
-        var deactiveUser = user.Deactivate();
-        return await _userDatabase.SaveAsync(deactiveUser, cancellationToken).ConfigureAwait(false);
+        var deactivatedUser = user.Deactivate();
+        return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
     }
 }

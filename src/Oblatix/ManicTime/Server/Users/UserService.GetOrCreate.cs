@@ -16,7 +16,7 @@ public partial class UserService : IUserService
 
         // Serialises concurrent calls for the same user type and key so two requests cannot both
         // miss the lookup and insert duplicate records.
-        using var __lock = await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
+        using var userLock = await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
 
         // SingleOrDefault throws if more than one record shares this type and key.
         var dbUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();

@@ -119,12 +119,12 @@ public partial class UserService : IUserService
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(
         IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
     {
-        var ret = new Dictionary<int, IReadOnlySet<ServerUserOperation>>();
+        var allowedOperationsByUserId = new Dictionary<int, IReadOnlySet<ServerUserOperation>>();
         var currentUser = await ServerUsers.GetUserByUserIdAsync(currentUserId, cancellationToken).ConfigureAwait(false);
         // An unknown current user gets an empty map, so no listed user has any entry.
         if (currentUser == null)
         {
-            return ret;
+            return allowedOperationsByUserId;
         }
 
         var isCurrentUserAdmin =
@@ -137,7 +137,7 @@ public partial class UserService : IUserService
 
             var allowedOperations = new HashSet<ServerUserOperation>();
             // Add throws on a repeated user id, so the users passed in must have distinct ids.
-            ret.Add(userId, allowedOperations);
+            allowedOperationsByUserId.Add(userId, allowedOperations);
 
             // A deactivated user gets no operations at all, even from an admin. The only exception
             // is a non-admin looking at their own record, who still falls through and gets Update.
@@ -175,7 +175,7 @@ public partial class UserService : IUserService
             }
         }
 
-        return ret;
+        return allowedOperationsByUserId;
     }
 
     public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId,

@@ -25,7 +25,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 // The steps inside this scope run under a context built for the departing user,
                 // with settings scopes for that user; the steps after it do not.
-                using (var ctx = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopesFactory.Create(user.UserId))))
+                using (_userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopesFactory.Create(user.UserId))))
                 {
                     await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 

@@ -17,13 +17,13 @@ namespace Oblatix.ManicTime.Server.Users
 			var allUsers = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
 			// Grouping ignores case, so "Bob" and "bob" count as duplicates; users without a
 			// username are never renamed.
-			var usersByUserServerUsernames = allUsers
+			var usersByDuplicateUsername = allUsers
 				.Where(x => x.Username is not null)
 				.GroupBy(x => x.Username!, StringComparer.OrdinalIgnoreCase)
 				.ToDictionary(x => x.Key, x => x.ToArray())
 				.Where(x => x.Value.Length > 1);
 
-			foreach (var (serverUsername, usersWithServerUsername) in usersByUserServerUsernames)
+			foreach (var (serverUsername, usersWithServerUsername) in usersByDuplicateUsername)
 			{
 				var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
 					? _windowsUserFinder.Find(serverUsername)
@@ -57,11 +57,11 @@ namespace Oblatix.ManicTime.Server.Users
 				string.IsNullOrEmpty(manicTimeUser.CookieSecret))
 				throw new ArgumentException("ResetPassword arguments are missing.");
 
-			var user = await _userDatabase
+			var users = await _userDatabase
 				.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, userKey: manicTimeUser.UserKey), cancellationToken)
 				.ConfigureAwait(false);
 			// SingleOrDefault throws if more than one user matches the type and key.
-			var currentUser = user.SingleOrDefault();
+			var currentUser = users.SingleOrDefault();
 			// The stored reset secret is compared by its URL-safe SHA-256 hash against the value
 			// the caller supplies, so the caller must send the hash, not the raw secret. A missing
 			// user, a user with no reset secret, or a mismatch all return null rather than
@@ -88,10 +88,10 @@ namespace Oblatix.ManicTime.Server.Users
 				string.IsNullOrEmpty(manicTimeUser.CookieSecret))
 				throw new ArgumentException("ResetPasswordHard arguments are missing.");
 
-			var user = await _userDatabase
+			var users = await _userDatabase
 				.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, userKey: manicTimeUser.UserKey), cancellationToken)
 				.ConfigureAwait(false);
-			var currentUser = user.SingleOrDefault();
+			var currentUser = users.SingleOrDefault();
 			if (currentUser is null)
 				return null;
 			var passwordInfo = _passwordHasher.HashPassword(manicTimeUser.Password);

@@ -56,31 +56,31 @@ public partial class UserService : IUserService
 	public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
 	{
 		using var _ = Profiler.Task("UserService.UnlockUserAsync");
-		var u = (ManicTimeUser)user;
+		var manicTimeUser = (ManicTimeUser)user;
 		// All four values are required, because the password is hashed and the token and cookie
 		// secret are decoded from base64 into the stored account.
-		if (String.IsNullOrEmpty(u.LockSecret)
-			|| String.IsNullOrEmpty(u.Password)
-			|| String.IsNullOrEmpty(u.Token)
-			|| String.IsNullOrEmpty(u.CookieSecret))
+		if (String.IsNullOrEmpty(manicTimeUser.LockSecret)
+			|| String.IsNullOrEmpty(manicTimeUser.Password)
+			|| String.IsNullOrEmpty(manicTimeUser.Token)
+			|| String.IsNullOrEmpty(manicTimeUser.CookieSecret))
 		{
 			throw new ArgumentException("UnlockUser arguments are missing.");
 		}
 
 		// The lookup ignores the caller's token, so the read cannot be cancelled, while the save
 		// below can.
-		var current = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), CancellationToken.None).ConfigureAwait(false)).SingleOrDefault();
+		var current = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false)).SingleOrDefault();
 		// Unlock proceeds only when the stored account still carries a lock secret and it matches
 		// the one supplied; otherwise null is returned, so an unlocked account cannot be unlocked
 		// again.
-		if (current is not { LockSecret: not null }||current.LockSecret != u.LockSecret)
+		if (current is not { LockSecret: not null }||current.LockSecret != manicTimeUser.LockSecret)
 		{
 			return null;
 		}
 
-		var passwordHash = _passwordHasher.HashPassword(u.Password);
-		var token = u.Token.FromBase64();
-		var cookieSecret = u.CookieSecret.FromBase64();
+		var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
+		var token = manicTimeUser.Token.FromBase64();
+		var cookieSecret = manicTimeUser.CookieSecret.FromBase64();
 		var unlocked = current.Unlock(passwordHash, token, cookieSecret);
 		await _userDatabase.SaveAsync(unlocked, cancellationToken).ConfigureAwait(false);
 		return unlocked;

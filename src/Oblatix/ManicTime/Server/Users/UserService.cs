@@ -102,7 +102,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
         {
-            _logger.LogInformation($"Deleting user...");
+            _logger.LogInformation("Deleting user...");
 
             await _leaveService.ReAssignLeaveRequestsToManagersAsync(userId, cancellationToken);
             await _leaveService.DeleteLeaveRequestsSubmittedByUserAsync(userId, cancellationToken);
@@ -124,7 +124,7 @@ namespace Oblatix.ManicTime.Server.Users
             await RemoveAllDeletedUserReferencesAsync(cancellationToken);
             ClearCachedUserTokens(user);
 
-            _logger.LogInformation($"Deleted user");
+            _logger.LogInformation("Deleted user");
         }
 
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
@@ -144,10 +144,8 @@ namespace Oblatix.ManicTime.Server.Users
                         PrincipalContext ctx;
                         if (!string.IsNullOrEmpty(user.Credentials) && !string.IsNullOrEmpty(user.Domain))
                         {
-                            string[] authUser = user.Credentials.Split('|');
-                            string u = authUser[0];
-                            string pass = authUser[1];
-                            ctx = new PrincipalContext(ContextType.Domain, user.Domain, u, pass);
+                            string[] credentials = user.Credentials.Split('|');
+                            ctx = new PrincipalContext(ContextType.Domain, user.Domain, credentials[0], credentials[1]);
                         }
                         else
                         {
@@ -218,7 +216,7 @@ namespace Oblatix.ManicTime.Server.Users
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogWarning(ex, $"Failed checking AD information for user");
+                    _logger.LogWarning(ex, "Failed checking AD information for user");
                 }
             }
 

@@ -15,13 +15,13 @@ namespace Oblatix.ManicTime.Server.Users
             // NetBIOS domain, e.g. bob becomes DOMAIN\bob.
             var usernameWithNetBiosDomain = username.Contains('\\') || username.Contains('@') ? username : SharedWindowsHelper.GetMachineNetBiosDomain() + @"\" + username;
 
-            var intentReference = new NTAccount(usernameWithNetBiosDomain);
+            var account = new NTAccount(usernameWithNetBiosDomain);
 
             // Any SystemException from translation, including an unmapped name, means no user
             // rather than an error.
             try
             {
-                return FindByIdentityReference(intentReference.Translate(typeof(SecurityIdentifier)));
+                return FindByIdentityReference(account.Translate(typeof(SecurityIdentifier)));
             }
             catch (SystemException)
             {
@@ -87,14 +87,14 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
         [SupportedOSPlatform("windows")]
-        private string? GetDisplayName(string username, ContextType contextType)
+        private string? GetDisplayName(string securityIdentifier, ContextType contextType)
         {
             try
             {
                 // Errors in one context are logged and yield null, so the loop moves on to the
                 // next context.
-                using var principal = new PrincipalContext(contextType);
-                using var userPrincipal = UserPrincipal.FindByIdentity(principal, username);
+                using var context = new PrincipalContext(contextType);
+                using var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
 
                 if (userPrincipal != null)
                 {

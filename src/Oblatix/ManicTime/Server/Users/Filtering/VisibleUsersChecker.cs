@@ -24,8 +24,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
 
         public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
         {
-            var users = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-            return users;
+            return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -30,9 +30,9 @@ public class TagPickerController : Controller
 		// picker offers the third tag.
 		int level = string.IsNullOrEmpty(startTags) ? 0 : TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(startTags).Length;
 
-		var l = await _groupReportDatabase.GetCommonGroupListsAsync(ReportGroupType.Tags, startTags ?? string.Empty, cancellationToken);
+		var groupLists = await _groupReportDatabase.GetCommonGroupListsAsync(ReportGroupType.Tags, startTags ?? string.Empty, cancellationToken);
 
-		var tags = l
+		var tags = groupLists
 			.Select(a => GetTagAtLevel(a.Name, level)) // Cannot use distinct here at it does not ignore case
 			.Where(a => !string.IsNullOrEmpty(a))
 			.Distinct(StringComparer.OrdinalIgnoreCase) // Does ignore case
@@ -52,25 +52,23 @@ public class TagPickerController : Controller
 			: tags.OrderByDescending(a => a.Name).ToArray();
 
 		// Sorting uses the default culture-sensitive string comparison, not ordinal.
-		var vm = new TagPickerViewModel(tags.ToArray());
-
-		return vm;
+		return new TagPickerViewModel(tags);
 	}
 
 	/// <summary>
-	/// Returns the tag at zero-based position c of a combination, or null when it has no tag that
+	/// Returns the tag at the zero-based level of a combination, or null when it has no tag that
 	/// deep; the caller drops nulls and empty names.
 	/// </summary>
-	private string GetTagAtLevel(string a, int c)
+	private string GetTagAtLevel(string tagCombination, int level)
 	{
-		var tags = TagUtil.GetDisplayNameWithoutLabels(TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(a));
+		var tags = TagUtil.GetDisplayNameWithoutLabels(TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(tagCombination));
 
-		if (tags.Length <= c)
+		if (tags.Length <= level)
 		{
 			return null;
 		}
 
-		return tags[c];
+		return tags[level];
 	}
 }
 

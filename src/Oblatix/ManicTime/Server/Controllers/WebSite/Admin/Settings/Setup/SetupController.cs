@@ -101,9 +101,9 @@ public class SetupController(
                     : ClientValidStatus.Valid;
             }
 
-            var p = clientUsername.Split('\\');
+            var domainAndUsername = clientUsername.Split('\\');
 
-            if (p.Length != 2)
+            if (domainAndUsername.Length != 2)
             {
                 return ClientValidStatus.Invalid;
             }
@@ -122,8 +122,8 @@ public class SetupController(
             }
 
             return (OperatingSystem.IsWindows()
-                    ? CheckWindowsUser(p[0], p[1], clientPassword)
-                    : HttpContext.RequestServices.GetRequiredService<WindowsAccountDirectory>().ValidateCredentials(p[0], p[1], clientPassword))
+                    ? CheckWindowsUser(domainAndUsername[0], domainAndUsername[1], clientPassword)
+                    : HttpContext.RequestServices.GetRequiredService<WindowsAccountDirectory>().ValidateCredentials(domainAndUsername[0], domainAndUsername[1], clientPassword))
                 ? ClientValidStatus.Valid
                 : ClientValidStatus.Invalid;
         }
@@ -146,9 +146,7 @@ public class SetupController(
         try
         {
             using var ctx = new PrincipalContext(contextType, domain);
-            var isValid = ctx.ValidateCredentials(username, password);
-
-            return isValid;
+            return ctx.ValidateCredentials(username, password);
         }
         catch (Exception ex)
         {
@@ -178,8 +176,7 @@ public class SetupController(
             deploymentContent = new DeploymentFileDto();
         }
 
-        var setup = deploymentContent;
-        var server = setup.Server ?? (setup.Server = new ClientSettingsServerDto());
+        var server = deploymentContent.Server ?? (deploymentContent.Server = new ClientSettingsServerDto());
         // With no configured URL, the address the admin used to reach this page becomes the server
         // URL clients will connect to.
         if (server.Url is null)
@@ -188,11 +185,11 @@ public class SetupController(
         }
 
         // Set all overrides(forbid to enforce forbid override policy)
-        setup._override = "forbid";
+        deploymentContent._override = "forbid";
 
         // Nulls are omitted and names camel-cased so the file holds only values that are actually
         // set.
-        return Json(setup, new JsonSerializerSettings { Formatting = Formatting.Indented, NullValueHandling = NullValueHandling.Ignore, ContractResolver = new CamelCasePropertyNamesContractResolver() });
+        return Json(deploymentContent, new JsonSerializerSettings { Formatting = Formatting.Indented, NullValueHandling = NullValueHandling.Ignore, ContractResolver = new CamelCasePropertyNamesContractResolver() });
     }
 }
 
